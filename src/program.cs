@@ -19,7 +19,9 @@ namespace VisitRecordApp
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP3_0_OR_GREATER
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
             Application.Run(new MainForm());
         }
     }
@@ -97,7 +99,9 @@ namespace VisitRecordApp
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            IntPtr sysMenu = GetSystemMenu(this.Handle, false);
+            IntPtr sysMenu;
+            try { sysMenu = GetSystemMenu(this.Handle, false); }
+            catch (EntryPointNotFoundException) { return; } // user32.dll のない環境（Mono など）
             if (sysMenu != IntPtr.Zero)
             {
                 AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
