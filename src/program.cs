@@ -52,6 +52,7 @@ namespace VisitRecordApp
 
         private string _serverUrl = string.Empty;
         private bool _isShowingSetup;
+        private bool _isShowingError;
 
         public MainForm()
         {
@@ -271,7 +272,7 @@ namespace VisitRecordApp
 
                 _webView.CoreWebView2.NavigationCompleted += (_, e) =>
                 {
-                    if (_isShowingSetup) return;
+                    if (_isShowingSetup || _isShowingError) return;
 
                     if (e.IsSuccess)
                     {
@@ -353,6 +354,7 @@ namespace VisitRecordApp
             }
 
             _isShowingSetup = false;
+            _isShowingError = false;
             _statusLabel.Text = "🔄 接続しています: " + _serverUrl;
             _webView.CoreWebView2.Navigate(_serverUrl);
         }
@@ -720,6 +722,7 @@ namespace VisitRecordApp
         private void ShowErrorPage(string errorCode)
         {
             if (_webView?.CoreWebView2 == null) return;
+            _isShowingError = true;
             string escapedUrl = WebUtility.HtmlEncode(_serverUrl);
             string escapedErr = WebUtility.HtmlEncode(errorCode);
 
