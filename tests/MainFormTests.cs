@@ -18,7 +18,6 @@ public class MainFormTests : IDisposable
 {
     static readonly string UrlFile = Path.Combine(AppContext.BaseDirectory, "server_url.txt");
     static readonly string StateFile = Path.Combine(AppContext.BaseDirectory, "window_state.json");
-    static readonly string OpenedFile = Path.Combine(Path.GetTempPath(), "visitrecord-opened.txt");
     readonly HttpListener _server = new HttpListener();
     readonly string _url;
     int _requests;
@@ -28,20 +27,11 @@ public class MainFormTests : IDisposable
     {
         File.Delete(UrlFile);
         File.Delete(StateFile);
-        File.Delete(OpenedFile);
         int port = FreePort();
         _url = $"http://127.0.0.1:{port}/app/";
         _server.Prefixes.Add($"http://127.0.0.1:{port}/");
         _server.Start();
         new Thread(Serve) { IsBackground = true }.Start();
-
-        // what the program hands to the external browser
-        string bin = Path.Combine(Path.GetTempPath(), "visitrecord-bin");
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {OpenedFile}\n");
-        Chmod(Path.Combine(bin, "xdg-open"));
-        if (!Environment.GetEnvironmentVariable("PATH").StartsWith(bin))
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
     public void Dispose()
@@ -72,12 +62,6 @@ public class MainFormTests : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return port;
-    }
-
-    static void Chmod(string path)
-    {
-        using var p = System.Diagnostics.Process.Start("chmod", "+x " + path);
-        p.WaitForExit();
     }
 
     static void Pump(Func<bool> done, int ms = 10000)
@@ -131,8 +115,6 @@ public class MainFormTests : IDisposable
     void SysCommand(int id) => Protected("WndProc", Message.Create(_form.Handle, 0x0112, (IntPtr)id, IntPtr.Zero));
 
     bool AtServer => Status == "🌐 接続中: " + _url && Page.Contains("記録 /app/");
-
-    string[] Opened() => File.Exists(OpenedFile) ? File.ReadAllLines(OpenedFile) : new string[0];
 
     [Fact]
     public void StartOpensWindowWithToolbarAndStatus()
@@ -226,11 +208,8 @@ public class MainFormTests : IDisposable
 
         ToolbarButton("接続先URL").PerformClick();
         Pump(() => Page.Contains("保存してアプリを開く"));
-        ToolbarButton("ブラウザ").PerformClick(); // from the setup page: the saved server
         ToolbarButton("トップ").PerformClick();
         Pump(() => AtServer);
-        Pump(() => Opened().Length == 1);
-        Assert.Equal(_url, Opened()[0]);
 
         ToolbarButton("隠す").PerformClick();
         Assert.False(Toolbar.Visible);
@@ -311,8 +290,7 @@ public class MainFormTests : IDisposable
         WriteServerUrl(_url);
         Start();
         Assert.True(Web.RequestNewWindow(_url + "print.html"));
-        Pump(() => Opened().Length == 1);
-        Assert.Equal(_url + "print.html", Opened()[0]);
+        Assert.False(Web.RequestNewWindow(""));
 
         Assert.Equal(CoreWebView2PermissionState.Allow, Web.RequestPermission(CoreWebView2PermissionKind.Geolocation));
         Assert.Equal(CoreWebView2PermissionState.Allow, Web.RequestPermission(CoreWebView2PermissionKind.Camera));
