@@ -257,6 +257,7 @@ namespace VisitRecordApp
                 // Web画面からのメッセージ受信（接続先URL保存・キャンセル）
                 _webView.CoreWebView2.WebMessageReceived += (_, e) =>
                 {
+                    if (IsValidHttpUrl(e.Source)) return; // 設定・エラー画面（NavigateToString）以外のページからは受け付けない
                     HandleWebMessage(e.WebMessageAsJson);
                 };
 
@@ -494,7 +495,7 @@ namespace VisitRecordApp
                 int h = Math.Max(MinimumSize.Height, cfg.Height);
                 Size = new Size(w, h);
 
-                if (cfg.Left >= 0 && cfg.Top >= 0)
+                if (cfg.Left != -1 || cfg.Top != -1) // -1/-1 は未保存（負の座標は左・上のモニター）
                 {
                     Rectangle r = new Rectangle(cfg.Left, cfg.Top, w, h);
                     bool visibleOnScreen = false;

@@ -144,6 +144,10 @@ public class MainFormTests : IDisposable
         Pump(() => AtServer);
         Assert.Equal(new[] { "# ", "# ", _url }, File.ReadAllLines(UrlFile).Select(l => l.StartsWith("#") ? "# " : l));
         Pump(() => _form.Text == "訪問一覧 - マルチユーザー版");
+        Web.PostWebMessageFromPage("{\"type\":\"saveUrl\",\"url\":\"http://127.0.0.1:1/\"}");
+        Application.DoEvents();
+        Assert.Equal(_url, File.ReadAllLines(UrlFile).Last());
+        Assert.Equal(_url, Web.Source);
     }
 
     [Fact]

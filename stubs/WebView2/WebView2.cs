@@ -77,6 +77,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         public string WebMessageAsJson { get; internal set; }
+        public string Source { get; internal set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -136,7 +137,7 @@ namespace Microsoft.Web.WebView2.Core
         // What the page's script does with window.chrome.webview.postMessage(message).
         public void PostWebMessageFromPage(string json)
         {
-            WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = json });
+            WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = json, Source = Source });
         }
 
         // A page's window.open(uri) or target="_blank" link; true when the host handled it.
